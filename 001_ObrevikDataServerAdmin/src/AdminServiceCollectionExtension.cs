@@ -30,6 +30,10 @@ namespace Obrevik.DataServer.Admin
             });
 
             services.AddScoped<IndexService>();
+
+            // One queue for the whole server, emptied by the hosted service.
+            services.AddSingleton<IBackgroundTaskQueue, BackgroundTaskQueue>();
+            services.AddHostedService<QueuedHostedService>();
         }
     }
 }

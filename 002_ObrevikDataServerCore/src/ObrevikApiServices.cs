@@ -322,7 +322,7 @@ namespace Obrevik.DataServer.Core
                             var rowsCells = new List<SelectResponseAggregation>();
                             // Union drops a field that appears in both Rows and Cols, by Field
                             // equality.
-                            List<Obrevik.DataServer.Core.Models.Field> dimensionFields = query.Aggs.By.Rows.Union(query.Aggs.By.Cols).ToList();
+                            List<Obrevik.DataServer.Core.Models.Field> dimensionFields = query.Aggs.By.Rows.Union(query.Aggs.By.Cols, new FieldComparator()).ToList();
                             dataSlice.CalcByFields(dimensionFields, query.Aggs.By.Cols, query.Aggs.Values, ref rowsCells, null);
                             result.Aggs = rowsCells;
 

@@ -52,8 +52,8 @@ namespace Obrevik.DataServer.Admin.IndexServices
             _dataStorage.Remove(indexName);
             _datasourceOptions.CurrentValue.Indexes.TryGetValue(indexName, out var indexOptions);
 
-            // Idle is reported as "loading" by IndexService until the background load finishes.
-            indexOptions.LoadingStatus = LoadingStatus.Idle;
+            // Notloaded is reported as "pending" by IndexService until the background load finishes.
+            indexOptions.LoadingStatus = LoadingStatus.Notloaded;
             StartLoadingIndex(indexName);
         }
 
@@ -67,7 +67,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
             _datasourceOptions.CurrentValue.Indexes.TryGetValue(indexName, out var indexOptions);
 
             indexOptions.Status = Status.Disabled;
-            indexOptions.LoadingStatus = LoadingStatus.Idle;
+            indexOptions.LoadingStatus = LoadingStatus.Notloaded;
         }
 
         /// <summary>

@@ -41,8 +41,8 @@ namespace Obrevik.DataServer.Admin.IndexServices
         }
 
         /// <summary>
-        /// Status precedence: disabled first, then loaded shows the Status value, Idle shows
-        /// "loading", and any other LoadingStatus is shown by name.
+        /// Status precedence: disabled first, then loaded shows the Status value, Notloaded shows
+        /// "pending", and any other LoadingStatus is shown by name.
         /// </summary>
         public List<IndexOptionModel> GetAllIndexes()
         {
@@ -60,9 +60,9 @@ namespace Obrevik.DataServer.Admin.IndexServices
                 {
                     status = index.Value.Status.ToString().ToLower();
                 }
-                else if (index.Value.LoadingStatus == LoadingStatus.Idle)
+                else if (index.Value.LoadingStatus == LoadingStatus.Notloaded)
                 {
-                    status = LoadingStatus.Loading.ToString().ToLower();
+                    status = LoadingStatus.Pending.ToString().ToLower();
                 }
                 else
                 {
@@ -143,7 +143,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
         }
 
         /// <summary>
-        /// Only String, Datetime and Double columns get a mapping; other column types are left out
+        /// Only string, date and double columns get a mapping; other column types are left out
         /// of the result.
         /// </summary>
         public Dictionary<string , MappingObject> GetDefaultMapping(string indexName)
@@ -155,15 +155,15 @@ namespace Obrevik.DataServer.Admin.IndexServices
             {
                 switch (field.Value)
                 {
-                    case ColumnType.String:
+                    case ColumnType.StringType:
                         mapping.Add(field.Key, new MappingObject { Type = DataType.String});
                         break;
-                    case ColumnType.Datetime:
-                        // Datetime columns map to DataType.Time.
-                        mapping.Add(field.Key, new MappingObject { Type = DataType.Time});
+                    case ColumnType.DateType:
+                        // Date columns map to DataType.Date.
+                        mapping.Add(field.Key, new MappingObject { Type = DataType.Date});
 
                         break;
-                    case ColumnType.Double:
+                    case ColumnType.DoubleType:
                         mapping.Add(field.Key, new MappingObject { Type = DataType.Number});
                         break;
                 }

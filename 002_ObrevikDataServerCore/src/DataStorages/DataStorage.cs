@@ -48,6 +48,13 @@ namespace Obrevik.DataServer.Core.DataStorages
         {
             if (!_memoryCache.TryGetValue(cacheKey, out IDataStructure data))
             {
+                // A copy parked while the index reloads is served instead of starting a second load.
+                data = _dataStorageCache.GetDataFromCache(cacheKey);
+                if (data != null)
+                {
+                    return data;
+                }
+
                 var certLock = _locks.GetOrAdd(cacheKey, k => new SemaphoreSlim(1, 1));
                 await certLock.WaitAsync();
                 try
@@ -109,12 +116,13 @@ namespace Obrevik.DataServer.Core.DataStorages
         }
 
         /// <summary>
-        /// Clears the dependent response cache as well, so responses built from the removed data
-        /// are not served.
+        /// Clears the dependent response cache and any parked copy as well, so neither responses
+        /// built from the removed data nor the data itself are served.
         /// </summary>
         public void Remove(string key)
         {
             _memoryCache.Remove(key);
+            _dataStorageCache.RemoveFromCache(key);
             _dataStorageMediator.OnDataUpdate(key);
         }
 

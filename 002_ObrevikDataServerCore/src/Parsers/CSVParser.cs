@@ -154,7 +154,7 @@ namespace Obrevik.DataServer.Core.Parsers
                 // An explicit mapping wins over type detection for that column name.
                 if (_mapping.ContainsKey(column))
                 {
-                    ColumnInfoByIndex.Add(i, new ColumnInfo(column, _mapping[column].Type.SelectType()));
+                    ColumnInfoByIndex.Add(i, new ColumnInfo(column, DataTypeHelper.SelectType(_mapping[column].Type)));
                 }
                 else
                 {
