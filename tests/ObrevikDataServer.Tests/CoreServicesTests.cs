@@ -1,0 +1,102 @@
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Obrevik.DataServer.Core;
+using Obrevik.DataServer.Core.DataStorages;
+using Obrevik.DataServer.Core.Exceptions;
+using Obrevik.DataServer.Core.Models.Data;
+using Obrevik.DataServer.Core.Models.Select;
+using Obrevik.DataServer.Core.Options;
+using static ObrevikDataServer.Tests.CoreServices;
+
+namespace ObrevikDataServer.Tests;
+
+public class CoreServicesTests
+{
+    [Fact]
+    public async Task FieldsOfJsonAndCsvIndexesHaveTheirDetectedOrMappedTypes()
+    {
+        var json = TempFile("""
+            [{"Country": "Canada", "Price": 10.5, "Date": "2020-01-05T00:00:00"},
+             {"Country": "USA", "Price": 2, "Date": "2021-02-05T00:00:00"}]
+            """, ".json");
+        var csv = new CsvIndexOptions(TempFile("Country;Price;Code\nCanada;10,5;001\nUSA;2;002\n"), ';', ',', ' ')
+        {
+            Mapping = new() { ["Code"] = new MappingObject { Type = DataType.String } }
+        };
+        var api = Build(new() { ["json"] = new JsonIndexOptions(json), ["csv"] = csv }).GetRequiredService<IApiService>();
+
+        var jsonFields = (await api.GetFieldsAsync("json")).Fields;
+        Assert.Equal(["Country", "Price", "Date"], jsonFields.Select(field => field.UniqueName));
+        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.DateType], jsonFields.Select(field => field.Type));
+        var csvFields = (await api.GetFieldsAsync("csv")).Fields;
+        Assert.Equal(["Country", "Price", "Code"], csvFields.Select(field => field.UniqueName));
+        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.StringType], csvFields.Select(field => field.Type));
+
+        var hits = (await api.GetAggregatedDataAsync("csv", new Query { Fields = [Field("Price"), Field("Code")] }, 0)).Hits;
+        Assert.Equal([[10.5, "001"], [2.0, "002"]], hits);
+    }
+
+    [Fact]
+    public async Task AMissingFileFailsTheLoadAndTheIndexThenAnswersUnavailable()
+    {
+        var services = Build(new() { ["missing"] = new CsvIndexOptions("/nonexistent/data.csv") });
+
+        await Assert.ThrowsAsync<ObrevikServerApiException>(() => services.GetRequiredService<IDataStorage>().GetOrAddAsync("missing"));
+        var options = services.GetRequiredService<Microsoft.Extensions.Options.IOptionsMonitor<DatasourceOptions>>().CurrentValue;
+        Assert.Equal(LoadingStatus.Failed, options.Indexes["missing"].LoadingStatus);
+        var error = await Assert.ThrowsAsync<ObrevikApiException>(() => services.GetRequiredService<IApiService>().GetFieldsAsync("missing"));
+        Assert.Contains("unavailable", error.Message);
+    }
+
+    [Fact]
+    public async Task PrepopulateLoadsTheEnabledIndexesOnly()
+    {
+        var indexes = new Dictionary<string, IndexOptions>
+        {
+            ["csv"] = new CsvIndexOptions(TempFile(Sales)),
+            ["json"] = new JsonIndexOptions(TempFile("""[{"a": 1}]""", ".json")),
+            ["off"] = new CsvIndexOptions(TempFile(Sales)) { Status = Status.Disabled }
+        };
+        await Build(indexes).GetRequiredService<IPrepopulatingService>().Prepopulate();
+
+        Assert.Equal(LoadingStatus.Loaded, indexes["csv"].LoadingStatus);
+        Assert.Equal(LoadingStatus.Loaded, indexes["json"].LoadingStatus);
+        Assert.Equal(LoadingStatus.Notloaded, indexes["off"].LoadingStatus);
+    }
+
+    [Fact]
+    public async Task AParkedCopyIsServedWhileTheIndexIsOutOfMemory()
+    {
+        var services = Build(new() { ["sales"] = new CsvIndexOptions("/nonexistent/data.csv") });
+        var parked = new ColumnListDataStructure();
+        services.GetRequiredService<IDataStorageCache>().AddToCache("sales", parked);
+
+        Assert.Same(parked, await services.GetRequiredService<IDataStorage>().GetOrAddAsync("sales"));
+    }
+
+    [Fact]
+    public void ReportsAreSavedUnderTheirContentHashAndTheOldestGoesWhenTheFolderIsFull()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        var reports = Build(new(), services => services.Configure<ObrevikReportSharingOptions>(options =>
+        {
+            options.PathToFolder = folder;
+            options.MaxSizeOfFolder = 1;
+            options.AutoDeletingEnabled = true;
+        })).GetRequiredService<IReportSharingService>();
+        // Each report takes about 600 KB, so two of them fill the 1 MB folder.
+        JsonElement Report(string name, int creationDate) =>
+            JsonSerializer.SerializeToElement(new { name, creationDate, body = new string('x', 600_000) });
+
+        var first = reports.Save(Report("first", 1));
+        Assert.Equal("first", reports.Load(first)?.GetProperty("name").GetString());
+        Assert.Equal(first, reports.Save(Report("first", 2)));
+        Assert.Null(reports.Load("0123456789abcdef0123456789abcdef"));
+
+        var second = reports.Save(Report("second", 1));
+        var third = reports.Save(Report("third", 1));
+        Assert.Null(reports.Load(first));
+        Assert.NotNull(reports.Load(second));
+        Assert.NotNull(reports.Load(third));
+    }
+}
