@@ -31,7 +31,9 @@ mariadb -e "CREATE DATABASE IF NOT EXISTS obrevik_test;
   CREATE USER IF NOT EXISTS 'obrevik'@'%' IDENTIFIED BY 'obrevik';
   GRANT ALL ON obrevik_test.* TO 'obrevik'@'%';"
 
-dotnet test ObrevikDataServer.slnx 2>&1 | tee /tmp/obrevik-tests.log
+status=0
+dotnet test ObrevikDataServer.slnx 2>&1 | tee /tmp/obrevik-tests.log || status=$?
 # The closing line in the plain "N passed, N failed" form.
 grep -E "^(Passed|Failed)!" /tmp/obrevik-tests.log \
   | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/tests: \2 passed, \1 failed/'
+exit $status
