@@ -320,8 +320,8 @@ namespace Obrevik.DataServer.Core
                         if (dataSlice.DataColumnIndexes.Count() != 0)
                         {
                             var rowsCells = new List<SelectResponseAggregation>();
-                            // Union drops a field that appears in both Rows and Cols, by Field
-                            // equality.
+                            // Union drops a field that appears in both Rows and Cols, by unique
+                            // name.
                             List<Obrevik.DataServer.Core.Models.Field> dimensionFields = query.Aggs.By.Rows.Union(query.Aggs.By.Cols, new FieldComparator()).ToList();
                             dataSlice.CalcByFields(dimensionFields, query.Aggs.By.Cols, query.Aggs.Values, ref rowsCells, null);
                             result.Aggs = rowsCells;

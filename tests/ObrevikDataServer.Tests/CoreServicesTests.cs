@@ -65,13 +65,18 @@ public class CoreServicesTests
     }
 
     [Fact]
-    public async Task AParkedCopyIsServedWhileTheIndexIsOutOfMemory()
+    public async Task AParkedCopyIsServedWhileTheIndexIsOutOfMemoryAndGoesWithIt()
     {
         var services = Build(new() { ["sales"] = new CsvIndexOptions("/nonexistent/data.csv") });
         var parked = new ColumnListDataStructure();
         services.GetRequiredService<IDataStorageCache>().AddToCache("sales", parked);
 
-        Assert.Same(parked, await services.GetRequiredService<IDataStorage>().GetOrAddAsync("sales"));
+        var storage = services.GetRequiredService<IDataStorage>();
+        Assert.Same(parked, await storage.GetOrAddAsync("sales"));
+
+        // Removing the index drops the parked copy too, so the next request loads from the source.
+        storage.Remove("sales");
+        await Assert.ThrowsAsync<ObrevikServerApiException>(() => storage.GetOrAddAsync("sales"));
     }
 
     [Fact]

@@ -151,7 +151,7 @@ namespace Obrevik.DataServer.Core.Models.Data
 
             var filter = (Filter)baseFilter;
             // A filter on a field the data lacks is skipped, as ValidationService skips it.
-            if (filter.Field == null || !_columnTypes.ContainsKey(filter.Field.UniqueName))
+            if (!_columnTypes.ContainsKey(filter.Field.UniqueName))
             {
                 return rows;
             }
