@@ -38,7 +38,9 @@ public abstract class AdminHost : IAsyncLifetime
 
     protected async Task<IndexOptionModel> WaitFor(string name, string status)
     {
-        for (var tries = 0; tries < 100 && Indexes.GetAllIndexes().Single(index => index.Name == name).Status != status; tries++)
+        // DataLoader marks an index failed before the queue's work item stores its error message.
+        bool Reached(IndexOptionModel index) => index.Status == status && (status != "failed" || index.ErrorMessage != null);
+        for (var tries = 0; tries < 100 && !Reached(Indexes.GetAllIndexes().Single(index => index.Name == name)); tries++)
         {
             await Task.Delay(100);
         }
