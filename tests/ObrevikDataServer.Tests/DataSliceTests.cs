@@ -10,6 +10,11 @@ public class DataSliceTests
 {
     private readonly IApiService _api = SalesApi();
 
+    /// <summary>
+    /// A filter of one condition on one field, in the wire format.
+    /// </summary>
+    private static string On(string field, string query) => $$$"""[{"field":{"uniqueName":"{{{field}}}"},"query":{ {{{query}}} }}]""";
+
     [Fact]
     public async Task SelectByRowsAndColumnsGivesEveryPrefixCellAndTheTotalLast()
     {
@@ -73,7 +78,6 @@ public class DataSliceTests
     [Fact]
     public async Task StringConditionsIgnoreCaseAndANullPassesOnlyTheNegatedOnes()
     {
-        string On(string field, string query) => $$$"""[{"field":{"uniqueName":"{{{field}}}"},"query":{ {{{query}}} }}]""";
         Assert.Equal("Toronto,Toronto,Ottawa", await _api.Cities(On("Country", "\"equal\":\"canada\"")));
         Assert.Equal("Boston,NYC,Paris", await _api.Cities(On("Country", "\"not_equal\":\"CANADA\"")));
         Assert.Equal("Toronto,Toronto", await _api.Cities(On("City", "\"begin\":\"to\"")));
@@ -93,30 +97,28 @@ public class DataSliceTests
     [Fact]
     public async Task NumberConditionsIncludeTheirBounds()
     {
-        string Price(string query) => $$$"""[{"field":{"uniqueName":"Price"},"query":{ {{{query}}} }}]""";
-        Assert.Equal("Toronto", await _api.Cities(Price("\"equal\":10")));
-        Assert.Equal("Toronto,Ottawa,Boston,NYC,Paris", await _api.Cities(Price("\"not_equal\":10")));
-        Assert.Equal("Toronto,Toronto", await _api.Cities(Price("\"greater\":7.5")));
-        Assert.Equal("Toronto,Toronto,Boston", await _api.Cities(Price("\"greater_equal\":7.5")));
-        Assert.Equal("Paris", await _api.Cities(Price("\"less\":5")));
-        Assert.Equal("Ottawa,Paris", await _api.Cities(Price("\"less_equal\":5")));
-        Assert.Equal("Toronto,Ottawa,Boston", await _api.Cities(Price("\"between\":[5,10]")));
-        Assert.Equal("Toronto,NYC,Paris", await _api.Cities(Price("\"not_between\":[5,10]")));
+        Assert.Equal("Toronto", await _api.Cities(On("Price", "\"equal\":10")));
+        Assert.Equal("Toronto,Ottawa,Boston,NYC,Paris", await _api.Cities(On("Price", "\"not_equal\":10")));
+        Assert.Equal("Toronto,Toronto", await _api.Cities(On("Price", "\"greater\":7.5")));
+        Assert.Equal("Toronto,Toronto,Boston", await _api.Cities(On("Price", "\"greater_equal\":7.5")));
+        Assert.Equal("Paris", await _api.Cities(On("Price", "\"less\":5")));
+        Assert.Equal("Ottawa,Paris", await _api.Cities(On("Price", "\"less_equal\":5")));
+        Assert.Equal("Toronto,Ottawa,Boston", await _api.Cities(On("Price", "\"between\":[5,10]")));
+        Assert.Equal("Toronto,NYC,Paris", await _api.Cities(On("Price", "\"not_between\":[5,10]")));
     }
 
     [Fact]
     public async Task DateConditionsCompareWholeDays()
     {
         // Noon of 2020-03-10 stands for the whole day; 2020-01-05 is 1578182400000.
-        string Date(string query) => $$$"""[{"field":{"uniqueName":"Date"},"query":{ {{{query}}} }}]""";
-        Assert.Equal("Ottawa", await _api.Cities(Date("\"equal\":1583841600000")));
-        Assert.Equal("Toronto,Toronto,Boston,NYC,Paris", await _api.Cities(Date("\"not_equal\":1583841600000")));
-        Assert.Equal("Toronto,Boston,NYC", await _api.Cities(Date("\"after\":1583841600000")));
-        Assert.Equal("Toronto,Ottawa,Boston,NYC", await _api.Cities(Date("\"after_equal\":1583841600000")));
-        Assert.Equal("Toronto", await _api.Cities(Date("\"before\":1583841600000")));
-        Assert.Equal("Toronto,Ottawa", await _api.Cities(Date("\"before_equal\":1583841600000")));
-        Assert.Equal("Toronto,Ottawa", await _api.Cities(Date("\"between\":[1578182400000,1583841600000]")));
-        Assert.Equal("Toronto,Boston,NYC,Paris", await _api.Cities(Date("\"not_between\":[1578182400000,1583841600000]")));
+        Assert.Equal("Ottawa", await _api.Cities(On("Date", "\"equal\":1583841600000")));
+        Assert.Equal("Toronto,Toronto,Boston,NYC,Paris", await _api.Cities(On("Date", "\"not_equal\":1583841600000")));
+        Assert.Equal("Toronto,Boston,NYC", await _api.Cities(On("Date", "\"after\":1583841600000")));
+        Assert.Equal("Toronto,Ottawa,Boston,NYC", await _api.Cities(On("Date", "\"after_equal\":1583841600000")));
+        Assert.Equal("Toronto", await _api.Cities(On("Date", "\"before\":1583841600000")));
+        Assert.Equal("Toronto,Ottawa", await _api.Cities(On("Date", "\"before_equal\":1583841600000")));
+        Assert.Equal("Toronto,Ottawa", await _api.Cities(On("Date", "\"between\":[1578182400000,1583841600000]")));
+        Assert.Equal("Toronto,Boston,NYC,Paris", await _api.Cities(On("Date", "\"not_between\":[1578182400000,1583841600000]")));
     }
 
     [Fact]
