@@ -38,10 +38,10 @@ public class DatabaseIndexTests : AdminHost
             command.ExecuteNonQuery();
         }
         Execute("DROP TABLE IF EXISTS obrevik_sales");
-        Execute("CREATE TABLE obrevik_sales (country VARCHAR(20), price DECIMAL(10,2), sold_at TIMESTAMP NULL)");
+        Execute("CREATE TABLE obrevik_sales (country VARCHAR(20), price DECIMAL(10,2), sold_at TIMESTAMP NULL, sold_on DATE)");
         foreach (var (country, price, day) in new[] { ("Canada", 10.5m, 5), ("Canada", 2m, 6), ("USA", 4m, 7) })
         {
-            Execute("INSERT INTO obrevik_sales VALUES (@country, @price, @soldAt)",
+            Execute("INSERT INTO obrevik_sales VALUES (@country, @price, @soldAt, @soldAt)",
                 ("country", country), ("price", price), ("soldAt", new DateTime(2020, 1, day)));
         }
     }
@@ -61,23 +61,25 @@ public class DatabaseIndexTests : AdminHost
     public async Task ADatabaseIndexReadsTextNumbersAndTimestamps(string databaseType)
     {
         CreateSalesTable(databaseType);
-        Assert.Equal(200, Create("sales", databaseType, "SELECT country, price, sold_at FROM obrevik_sales").StatusCode);
+        Assert.Equal(200, Create("sales", databaseType, "SELECT country, price, sold_at, sold_on FROM obrevik_sales").StatusCode);
         Assert.Equal(databaseType, (await WaitFor("sales", "enabled")).Type);
 
         var fields = (await Api.GetFieldsAsync("sales")).Fields;
-        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.DateType], fields.Select(field => field.Type));
+        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.DateType, ColumnType.DateType], fields.Select(field => field.Type));
         var query = new Query
         {
             Aggs = new Aggregation
             {
                 By = new AggregationBy { Rows = [Field("country")] },
-                Values = [new FieldFuncValue { Field = Field("price"), Func = "sum" }, new FieldFuncValue { Field = Field("sold_at"), Func = "min" }]
+                Values = [new FieldFuncValue { Field = Field("price"), Func = "sum" }, new FieldFuncValue { Field = Field("sold_at"), Func = "min" },
+                    new FieldFuncValue { Field = Field("sold_on"), Func = "max" }]
             }
         };
         var aggs = (await Api.GetAggregatedDataAsync("sales", query, 0)).Aggs;
         Assert.Equal(12.5, aggs.Single(cell => Equals(cell.Keys?["country"], "Canada")).Values["price"]["sum"]);
         Assert.Equal(4, aggs.Single(cell => Equals(cell.Keys?["country"], "USA")).Values["price"]["sum"]);
         Assert.Equal(1578182400000, aggs.Last().Values["sold_at"]["min"]);
+        Assert.Equal(1578355200000, aggs.Last().Values["sold_on"]["max"]);
     }
 
     [Fact]

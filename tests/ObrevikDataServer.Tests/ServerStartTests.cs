@@ -36,4 +36,13 @@ public class ServerStartTests
         Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
         Assert.Equal("Index with name \"unknown\" was not found.", await unknown.Content.ReadAsStringAsync());
     }
+
+    [Fact]
+    public async Task AReportOverFiveMegabytesIsRefusedWithItsReason()
+    {
+        using var factory = new WebApplicationFactory<CubeController>();
+        var response = await factory.CreateClient().PostAsJsonAsync("api/reports", new { body = new string('x', 5 * 1024 * 1024) });
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Equal("Size of report is too big", await response.Content.ReadAsStringAsync());
+    }
 }

@@ -1,6 +1,8 @@
+using System;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
 using Obrevik.DataServer.Core;
+using Obrevik.DataServer.Core.Exceptions;
 
 namespace Obrevik.DataServer.Admin.Controllers
 {
@@ -19,13 +21,25 @@ namespace Obrevik.DataServer.Admin.Controllers
         }
 
         [HttpPost]
-        public IActionResult Save(JsonElement report) => Ok(_reportSharingService.Save(report));
+        public IActionResult Save(JsonElement report) => Answer(() => Ok(_reportSharingService.Save(report)));
 
         [HttpGet("{hash}")]
-        public IActionResult Load(string hash)
+        public IActionResult Load(string hash) => Answer(() =>
         {
             var report = _reportSharingService.Load(hash);
             return report == null ? NotFound() : Ok(report.Value);
+        });
+
+        private IActionResult Answer(Func<IActionResult> request)
+        {
+            try
+            {
+                return request();
+            }
+            catch (ObrevikApiException ex)
+            {
+                return BadRequest(ex.Message);
+            }
         }
     }
 }
