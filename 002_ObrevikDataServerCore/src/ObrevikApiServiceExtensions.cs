@@ -83,10 +83,11 @@ namespace Obrevik.DataServer.Core
 
                     // The group is created only once a non-null server filter exists. The new
                     // group is visible to callers only through the ref parameter.
-                    if (filter is null)
+                    if (filter is null || filter.Type == "or")
                     {
-                        // If filter is null -> create it
-                        filter = new LogicFilter("and");
+                        // If filter is null -> create it. An "or" group goes inside the new "and"
+                        // group, so the server filters narrow its rows instead of adding to them.
+                        filter = new LogicFilter("and") { Value = filter is null ? new() : new() { filter } };
                     }
 
                     // Convert server filter to client filter
@@ -105,11 +106,11 @@ namespace Obrevik.DataServer.Core
                         {
                             foreach (object it in sFilter.Include)
                             {
-                                // A value that is not a string becomes a member with a null
-                                // string, because "as" returns null instead of throwing.
+                                // A value that is not a string becomes a member with its text;
+                                // a null value stays a null member.
                                 tempFilter.Include.Add(new()
                                 {
-                                    Member = new(it as string)
+                                    Member = new(it?.ToString())
                                 });
                             }
                         }
@@ -145,12 +146,11 @@ namespace Obrevik.DataServer.Core
                                     });
                                     continue;
                                 }
-                                // A direct cast needs a boxed DateTime. A date given as a string
-                                // throws InvalidCastException here, unlike the double branch,
-                                // which converts.
+                                // Like the double branch, this converts, so a date given as a
+                                // string is read as a date.
                                 tempFilter.Include.Add(new()
                                 {
-                                    Member = new((System.DateTime?)it)
+                                    Member = new((System.DateTime?)System.Convert.ToDateTime(it))
                                 });
                             }
                         }
@@ -166,7 +166,7 @@ namespace Obrevik.DataServer.Core
                             {
                                 tempFilter.Exclude.Add(new()
                                 {
-                                    Member = new(it as string)
+                                    Member = new(it?.ToString())
                                 });
                             }
                         }
@@ -202,7 +202,7 @@ namespace Obrevik.DataServer.Core
                                 }
                                 tempFilter.Exclude.Add(new()
                                 {
-                                    Member = new((System.DateTime?)it)
+                                    Member = new((System.DateTime?)System.Convert.ToDateTime(it))
                                 });
                             }
                         }
@@ -261,9 +261,9 @@ namespace Obrevik.DataServer.Core
             // Add server filters to client filter
             AddServerFilters(ref filter, serverFilters);
             
-            // When filter was non-null, the server filters were appended to the caller's own
-            // object, so the request's Filter now carries them. Reusing that object appends them
-            // again on each call. This call blocks on the async result.
+            // When filter was a non-null "and" group, the server filters were appended to the
+            // caller's own object, so the request's Filter now carries them. Reusing that object
+            // appends them again on each call. This call blocks on the async result.
             return apiServices.GetMembersAsync(index, field, page, filter).Result;
         }
 
@@ -353,7 +353,8 @@ namespace Obrevik.DataServer.Core
             // afterwards.
             LogicFilter filter = query.Filter;
             AddServerFilters(ref filter, serverFilters);
-            // The write-back matters when query.Filter was null and a new "and" group was created.
+            // The write-back matters when query.Filter was null or an "or" group and a new "and"
+            // group was created.
             // Either way, the caller's query now includes the server filters.
             query.Filter = filter;
             return await apiServices.GetAggregatedDataAsync(index, query, page);

@@ -92,6 +92,8 @@ namespace Obrevik.DataServer.Core
             string hash = Utils.CalculateMD5Hash(content).ToLower();
             string path = _reportSharingOptions?.PathToFolder ?? _defaultPathToFolder
                 ?? throw new ObrevikApiException("Path to folder for reports was not specified");
+            // An empty folder setting means the current directory, as in Load.
+            path = string.IsNullOrEmpty(path) ? "." : path;
 
             DirectoryInfo directoryInfoForCheck = new DirectoryInfo(path);
             if (!directoryInfoForCheck.Exists)
@@ -100,9 +102,10 @@ namespace Obrevik.DataServer.Core
             }
 
             long directorySize = GetDirectorySize(path);
-            // MaxSizeOfFolder is in megabytes. A value of 0 or unset disables the check. The size
-            // includes files in subfolders.
-            if (_reportSharingOptions?.MaxSizeOfFolder > 0 && directorySize > _reportSharingOptions?.MaxSizeOfFolder * 1024 * 1024)
+            // MaxSizeOfFolder is in megabytes, counted as a long so that 2048 and more do not
+            // overflow. A value of 0 or unset disables the check. The size includes files in
+            // subfolders.
+            if (_reportSharingOptions?.MaxSizeOfFolder > 0 && directorySize > _reportSharingOptions?.MaxSizeOfFolder * 1024L * 1024)
             {
                 if (!_reportSharingOptions.AutoDeletingEnabled)
                 {
@@ -116,7 +119,7 @@ namespace Obrevik.DataServer.Core
                 List<FileInfo> files = directoryInfoForCheck.GetFiles().ToList();
                 files.Sort(new FileInfoDateCreatedComparer());
 
-                while (GetDirectorySize(path) > _reportSharingOptions?.MaxSizeOfFolder * 1024 * 1024)
+                while (GetDirectorySize(path) > _reportSharingOptions?.MaxSizeOfFolder * 1024L * 1024)
                 {
                     if (files.Count > 0)
                     {

@@ -25,19 +25,23 @@ namespace Obrevik.DataServer.Core
 
         public bool PutInExecutingQueue(string hash)
         {
-            // A second caller is refused at once. The accepted caller blocks in 250 ms steps.
+            // A second caller is refused at once: the check and the enqueue are one step under the
+            // lock, so two callers cannot both pass. The accepted caller blocks in 250 ms steps.
             // _time starts at DateTime.MinValue, so the first call does not wait.
-            if (_queue.Count < 1)
+            lock (_queue)
             {
-                _queue.Enqueue(hash);
-                while ((DateTime.Now - _time).TotalMilliseconds < 3000)
+                if (_queue.Count >= 1)
                 {
-                    Thread.Sleep(250);
+                    return false;
                 }
-                _time = DateTime.Now;
-                return true;
+                _queue.Enqueue(hash);
             }
-            return false;
+            while ((DateTime.Now - _time).TotalMilliseconds < 3000)
+            {
+                Thread.Sleep(250);
+            }
+            _time = DateTime.Now;
+            return true;
         }
 
         public void RemoveFromExecutingQueue(string hash)

@@ -11,7 +11,7 @@ namespace Obrevik.DataServer.Core
         /// </summary>
         public static String CalculateMD5Hash(String input)
         {
-            MD5 md5 = MD5.Create();
+            using MD5 md5 = MD5.Create();
             byte[] inputBytes = Encoding.UTF8.GetBytes(input); 
             byte[] hash = md5.ComputeHash(inputBytes);
             StringBuilder sb = new StringBuilder();

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 using Obrevik.DataServer.Core;
 using Obrevik.DataServer.Core.DataStorages;
@@ -16,18 +17,20 @@ public class CoreServicesTests
     public async Task FieldsOfJsonAndCsvIndexesHaveTheirDetectedOrMappedTypes()
     {
         var json = TempFile("""
-            [{"Country": "Canada", "Price": 10.5, "Date": "2020-01-05T00:00:00"},
-             {"Country": "USA", "Price": 2, "Date": "2021-02-05T00:00:00"}]
+            [{"Country": "Canada", "Price": 10.5, "Date": "2020-01-05T00:00:00", "Paid": true},
+             {"Country": "USA", "Price": 2, "Date": "2021-02-05T00:00:00", "Paid": false}]
             """, ".json");
-        var csv = new CsvIndexOptions(TempFile("Country;Price;Code\nCanada;10,5;001\nUSA;2;002\n"), ';', ',', ' ')
+        // A row that ends with a delimiter has one field more than the header.
+        var csv = new CsvIndexOptions(TempFile("Country;Price;Code\nCanada;10,5;001\nUSA;2;002;\n"), ';', ',', ' ')
         {
             Mapping = new() { ["Code"] = new MappingObject { Type = DataType.String } }
         };
         var api = Build(new() { ["json"] = new JsonIndexOptions(json), ["csv"] = csv }).GetRequiredService<IApiService>();
 
         var jsonFields = (await api.GetFieldsAsync("json")).Fields;
-        Assert.Equal(["Country", "Price", "Date"], jsonFields.Select(field => field.UniqueName));
-        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.DateType], jsonFields.Select(field => field.Type));
+        Assert.Equal(["Country", "Price", "Date", "Paid"], jsonFields.Select(field => field.UniqueName));
+        Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.DateType, ColumnType.StringType], jsonFields.Select(field => field.Type));
+        Assert.Equal(["True", "False"], (await api.GetMembersAsync("json", Field("Paid"), 0, null)).Members);
         var csvFields = (await api.GetFieldsAsync("csv")).Fields;
         Assert.Equal(["Country", "Price", "Code"], csvFields.Select(field => field.UniqueName));
         Assert.Equal([ColumnType.StringType, ColumnType.DoubleType, ColumnType.StringType], csvFields.Select(field => field.Type));
@@ -77,6 +80,34 @@ public class CoreServicesTests
         // Removing the index drops the parked copy too, so the next request loads from the source.
         storage.Remove("sales");
         await Assert.ThrowsAsync<ObrevikServerApiException>(() => storage.GetOrAddAsync("sales"));
+    }
+
+    [Fact]
+    public async Task AStorageWithoutALoggerLoadsAndARequestKeepsTheResponseCacheItHolds()
+    {
+        var services = Build(new() { ["sales"] = new CsvIndexOptions(TempFile(Sales)) });
+        var storage = new DataStorage(services, services.GetRequiredService<IDataStorageMediator>(), services.GetRequiredService<IDataStorageCache>());
+        Assert.Equal(6, (await storage.GetOrAddAsync("sales")).GetColumn<string>("City").Count());
+
+        // A data update while a request holds the index's response cache.
+        var held = services.GetRequiredService<ICacheManager>().GetOrAddResponseCache("sales");
+        storage.Remove("sales");
+        Assert.Equal(1, held.GetOrCreate("key", entry => { entry.SetSize(1); return 1; }));
+    }
+
+    [Fact]
+    public void AnEmptyFolderSettingIsTheCurrentDirectoryAndALimitOf2048MegabytesHolds()
+    {
+        var reports = Build(new(), services => services.Configure<ObrevikReportSharingOptions>(options =>
+        {
+            options.PathToFolder = "";
+            options.MaxSizeOfFolder = 2048;
+        })).GetRequiredService<IReportSharingService>();
+
+        var hash = reports.Save(JsonSerializer.SerializeToElement(new { name = Guid.NewGuid() }));
+        Assert.True(File.Exists("report_" + hash));
+        Assert.NotNull(reports.Load(hash));
+        File.Delete("report_" + hash);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Obrevik.DataServer.Core;
 using Obrevik.DataServer.Core.Models;
 using Obrevik.DataServer.Core.Models.Select;
@@ -73,6 +74,11 @@ public class DataSliceTests
         var members = await _api.GetMembersAsync("sales", Field("Month"), 0, null);
         Assert.Equal(["January", "February", "March", "December"], members.Members);
         Assert.True(members.Sorted);
+
+        // Other text follows the months and a missing value comes last, whatever the row order.
+        var api = Build(new() { ["months"] = new CsvIndexOptions(TempFile("City,Month\nA,March\nB,Unknown\nC,\nD,January\nE,Feb\n")) })
+            .GetRequiredService<IApiService>();
+        Assert.Equal(["January", "Feb", "March", "Unknown", null], (await api.GetMembersAsync("months", Field("Month"), 0, null)).Members);
     }
 
     [Fact]
@@ -171,5 +177,19 @@ public class DataSliceTests
         var serverFilter = new ServerFilter { Field = new Field { UniqueName = "Country", Type = ColumnType.StringType }, Include = ["USA"] };
         var response = await _api.GetAggregatedDataAsync(request, serverFilter);
         Assert.Equal([["Boston"], ["NYC"]], response.Hits);
+
+        // A client "or" group is narrowed by the server filter, not widened by it.
+        var or = JsonSerializer.Deserialize<LogicFilter>("""
+            {"type":"or","value":[
+              {"field":{"uniqueName":"Year"},"include":[{"member":2020}]},
+              {"field":{"uniqueName":"City"},"include":[{"member":"Boston"}]}]}
+            """, Web);
+        var narrowed = await _api.GetAggregatedDataAsync("sales", new Query { Fields = [Field("City")], Filter = or }, 0, [serverFilter]);
+        Assert.Equal([["Boston"], ["NYC"]], narrowed.Hits);
+
+        // A date given as text is read as a date.
+        var byDate = new ServerFilter { Field = new Field { UniqueName = "Date", Type = ColumnType.DateType }, Include = ["2020-03-10"] };
+        var dated = await _api.GetAggregatedDataAsync(new SelectRequest("sales", new Query { Fields = [Field("City")] }, 0), byDate);
+        Assert.Equal([["Ottawa"]], dated.Hits);
     }
 }

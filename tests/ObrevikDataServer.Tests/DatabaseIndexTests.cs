@@ -86,9 +86,13 @@ public class DatabaseIndexTests : AdminHost
     public async Task ARepeatedColumnNameIsNumberedAndAFailingQueryIsNamedInTheError()
     {
         CreateSalesTable("postgresql");
-        Create("repeated", "postgresql", "SELECT country, country, price FROM obrevik_sales");
+        Create("repeated", "postgresql", "SELECT country, country, country, price FROM obrevik_sales");
         await WaitFor("repeated", "enabled");
-        Assert.Equal(["country", "country1", "price"], (await Api.GetFieldsAsync("repeated")).Fields.Select(field => field.UniqueName));
+        string[] names = ["country", "country1", "country2", "price"];
+        Assert.Equal(names, (await Api.GetFieldsAsync("repeated")).Fields.Select(field => field.UniqueName));
+        // The mapping is read twice through the same parser and gives these names both times.
+        Assert.Equal(names, Indexes.GetDefaultMapping("repeated").Keys);
+        Assert.Equal(names, Indexes.GetDefaultMapping("repeated").Keys);
 
         Create("broken", "postgresql", "SELECT * FROM obrevik_missing_table");
         var broken = await WaitFor("broken", "failed");

@@ -107,6 +107,12 @@ namespace Obrevik.DataServer.Admin.IndexServices
                 catch (Exception ex)
                 {
                     logger.LogError($"Index {indexName} cannot be loaded. Details: {ex.Message} {Environment.NewLine} {ex.StackTrace}");
+                    // An index deleted or renamed while it loaded has no options left to keep the
+                    // error on.
+                    if (!dataSourceOptions.CurrentValue.Indexes.ContainsKey(indexName))
+                    {
+                        return;
+                    }
                     // Errors are kept on the options so GetAllIndexes can show them; the index
                     // stays registered.
                     dataSourceOptions.CurrentValue.Indexes[indexName].ErrorMessage = ex.Message;

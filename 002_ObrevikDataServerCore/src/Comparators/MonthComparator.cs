@@ -5,29 +5,36 @@ namespace Obrevik.DataServer.Core.Comparators
     internal class MonthComparator<T> : System.Collections.Generic.Comparer<T>
     {
         /// <summary>
-        /// Orders values by calendar month when both parse as full or short month names.
+        /// Orders values by calendar month, full and short month names alike; other text follows
+        /// in ordinal order, and nulls come last.
         /// </summary>
         public override int Compare(T x, T y)
         {
-            // Null or unparseable values always compare as -1, even against themselves, so the
-            // order is not symmetric.
-            if (x == null || y == null)
+            // Each value has one rank, so the order is the same in both directions and an item
+            // equals itself.
+            int byRank = Rank(x).CompareTo(Rank(y));
+            return byRank == 0 && Rank(x) >= 12 ? string.CompareOrdinal(x?.ToString(), y?.ToString()) : byRank;
+        }
+
+        private static int Rank(T value)
+        {
+            if (value == null)
             {
-                return -1;
+                return 13;
             }
 
             // Enum.TryParse also accepts numeric strings, so "3" parses as a month value.
-            if (System.Enum.TryParse(x.ToString(), out Month month) && System.Enum.TryParse(y.ToString(), out Month result))
+            if (System.Enum.TryParse(value.ToString(), out Month month))
             {
-                return month.CompareTo(result);
+                return (int)month;
             }
 
-            if (System.Enum.TryParse(x.ToString(), out ShortMonth shortMonth) && System.Enum.TryParse(y.ToString(), out ShortMonth shortResult))
+            if (System.Enum.TryParse(value.ToString(), out ShortMonth shortMonth))
             {
-                return shortMonth.CompareTo(shortResult);
+                return (int)shortMonth;
             }
 
-            return -1;
+            return 12;
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Obrevik.DataServer.Core.DataStorages
                     // loading while this one waited.
                     if (!_memoryCache.TryGetValue(cacheKey, out data))
                     {
-                        _logger.LogInformation($"Start loading index { cacheKey }");
+                        _logger?.LogInformation($"Start loading index { cacheKey }");
 
                         using (var scope = _services.CreateScope())
                         {
@@ -175,7 +175,7 @@ namespace Obrevik.DataServer.Core.DataStorages
                                     // The response cache is cleared even on failure; the old data
                                     // is put back below.
                                     _dataStorageMediator.OnDataUpdate(key as string);
-                                    _logger.LogError(string.Format("Cannot reload index {0}. Details: {1}", key, e.Message));
+                                    _logger?.LogError(string.Format("Cannot reload index {0}. Details: {1}", key, e.Message));
                                 }
                                 if (newData != null)
                                 {
@@ -188,14 +188,14 @@ namespace Obrevik.DataServer.Core.DataStorages
                                     }
                                     _dataStorageMediator.OnDataUpdate(key as string);
                                     TimeSpan elapsed = DateTime.Now - start;
-                                    _logger.LogInformation(string.Format("Index {0} was reloaded in {1} seconds", key as string, elapsed.TotalSeconds));
+                                    _logger?.LogInformation(string.Format("Index {0} was reloaded in {1} seconds", key as string, elapsed.TotalSeconds));
                                 }
                                 else
                                 {
                                     // On failure the old data is cached again with a new expiry,
                                     // so the reload is retried after another full interval.
                                     _memoryCache.Set(key, value, GetMemoryCacheEntryOptions(expireInMinutes));
-                                    _logger.LogInformation($"Data was not reloaded");
+                                    _logger?.LogInformation($"Data was not reloaded");
                                 }
                             }
                             // Forces a collection so the memory of a large replaced dataset is

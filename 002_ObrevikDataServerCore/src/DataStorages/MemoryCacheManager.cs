@@ -23,11 +23,11 @@ namespace Obrevik.DataServer.Core.DataStorages
 
         public void RemoveResponseCache(string index)
         {
-            // The removed cache is disposed, and the next GetOrAddResponseCache call creates an
-            // empty one.
+            // The removed cache is emptied, not disposed, since a request may still hold it, and
+            // the next GetOrAddResponseCache call creates an empty one.
             if (_responseCaches.TryRemove(index, out IMemoryCache value))
             {
-                value.Dispose();
+                ((MemoryCache)value).Clear();
             }
         }
 

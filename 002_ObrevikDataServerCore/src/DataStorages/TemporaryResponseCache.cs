@@ -28,8 +28,9 @@ namespace Obrevik.DataServer.Core.DataStorages
             certLock.Wait();
             try
             {
-                // The count is taken out and re-added as count minus one, under the per-key lock,
-                // so two Remove calls cannot both see the same count.
+                // The count is taken out and put back as count minus one, under the per-key lock,
+                // so two Remove calls cannot both see the same count. Users that AddNewUsing or
+                // AddOrUpdate registered meanwhile are added to it, not lost.
                 if (_objectUsingNow.TryRemove(key, out int countRef))
                 {
                     // A count of one or less means this was the last user, so the response itself
@@ -41,7 +42,7 @@ namespace Obrevik.DataServer.Core.DataStorages
                     else
                     {
                         countRef--;
-                        _objectUsingNow.TryAdd(key, countRef);
+                        _objectUsingNow.AddOrUpdate(key, countRef, (i, added) => added + countRef);
                     }
                 }
             }

@@ -293,6 +293,12 @@ namespace Obrevik.DataServer.Core.Parsers
                 } 
                 else if (c == _serializerOptions.Delimiter && !isFieldEnclosed)
                 {
+                    // Fields beyond the header's columns have no slot, so the rest of the row is
+                    // left out and the last column is stored after the loop.
+                    if (fieldIndex == ColumnInfoByIndex.Count - 1)
+                    {
+                        break;
+                    }
                     // Values that fail to parse for their column type become null rather than
                     // failing the row.
                     if (ColumnInfoByIndex[fieldIndex].Type == typeof(Double))

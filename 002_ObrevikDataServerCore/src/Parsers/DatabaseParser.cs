@@ -43,13 +43,16 @@ namespace Obrevik.DataServer.Core.Parsers
         public virtual IEnumerable<object[,]> Parse()
         {
             ColumnInfoByIndex = new Dictionary<int, ColumnInfo>();
+            // A new parse starts with no rows and no names taken, whatever an earlier one left.
+            _identicalColumnNamesCounter = new Dictionary<string, int>();
+            index = 0;
             var databaseIndexOptions = IndexOptions as DatabaseIndexOptions;
             // The connection lives for the whole enumeration, so it stays open until the caller
             // has finished iterating or disposes the enumerator.
             using (var dbConnection = _databaseConnectionFactory.GetDbConnection(databaseIndexOptions.ConnectionString, databaseIndexOptions.DatabaseType))
             {
                 dbConnection.Open();
-                var command = dbConnection.CreateCommand();
+                using var command = dbConnection.CreateCommand();
                 command.CommandText = databaseIndexOptions?.Query;
                 if (this._commandTimeout.HasValue)
                 {
@@ -61,7 +64,8 @@ namespace Obrevik.DataServer.Core.Parsers
                 var dataBlock = new object[CHUNK_SIZE][];
 
                 // Column names must be unique as dictionary keys. A second "Amount" becomes
-                // "Amount1", and that suffixed name is recorded too, so it cannot be taken again.
+                // "Amount1" and a third "Amount2", and each suffixed name is recorded too, so it
+                // cannot be taken again.
                 for (int i = 0; i < _dataReader.FieldCount; i++)
                 {
                     var columnName = _dataReader.GetName(i);
@@ -69,7 +73,7 @@ namespace Obrevik.DataServer.Core.Parsers
 
                     if (!_identicalColumnNamesCounter.TryAdd(columnName, 1))
                     {
-                        var suffix = _identicalColumnNamesCounter[columnName];
+                        var suffix = _identicalColumnNamesCounter[columnName]++;
                         columnName += suffix;
                         _identicalColumnNamesCounter.TryAdd(columnName, suffix + 1);
                     }

@@ -60,6 +60,7 @@ namespace Obrevik.DataServer.Core.Parsers
             this.totalColumnCount = 0;
             this._offset = 0;
             this._inBuffer = 0;
+            this._objectCount = 0;
             JsonIndexOptions jsonIndexOptions = this.IndexOptions as JsonIndexOptions;
             this._fullFilePath = Path.GetFullPath(jsonIndexOptions?.Path);
             if (jsonIndexOptions.Mapping != null)
@@ -125,10 +126,12 @@ namespace Obrevik.DataServer.Core.Parsers
 
                     // The tail is scanned backwards to the last '}'. Bytes after it are saved in
                     // _buffer for the next pass, and ']' is written just after it to close the
-                    // array. This relies on no top-level object ending with a nested object.
+                    // array. This relies on no top-level object ending with a nested object. A '}'
+                    // in the last byte of a slice that is not the final one leaves no room for ']',
+                    // so its object is carried over too.
                     for (int i = bytesFromFile + this._offset - 1; i > 0; i--)
                     {
-                        if (buffer[i] != 0x7D)
+                        if (buffer[i] != 0x7D || (whileCondition && i + 1 == buffer.Length))
                         {
                             this._buffer[this._inBuffer] = buffer[i];
                             buffer[i] = 0x00;
@@ -161,7 +164,8 @@ namespace Obrevik.DataServer.Core.Parsers
 
                     JsonDocumentOptions documentOptions = new JsonDocumentOptions();
 
-                    JsonElement data = JsonDocument.Parse(readOnlySequence, documentOptions).RootElement;
+                    using JsonDocument document = JsonDocument.Parse(readOnlySequence, documentOptions);
+                    JsonElement data = document.RootElement;
 
                     var enumerator = data.EnumerateArray();
 
@@ -214,13 +218,13 @@ namespace Obrevik.DataServer.Core.Parsers
                             {
                                 if (property.Value.ValueKind == JsonValueKind.Number)
                                 {
-                                    // In string columns, numbers stay numbers. GetString throws
-                                    // for booleans, objects and arrays.
+                                    // In string columns, numbers stay numbers. Booleans, objects
+                                    // and arrays are kept as their text.
                                     this._readingChunk[this._objectCount].Add(property.Name, property.Value.GetDouble());
                                 }
                                 else
                                 {
-                                    this._readingChunk[this._objectCount].Add(property.Name, property.Value.GetString());
+                                    this._readingChunk[this._objectCount].Add(property.Name, property.Value.ToString());
                                 }
                             }
                         }
@@ -263,7 +267,8 @@ namespace Obrevik.DataServer.Core.Parsers
             var detectedColumns = new Dictionary<string, DetectObjectHelper>();
 
             // At most 10 objects are sampled while _objectCount is under 10. After the first pass,
-            // when _objectCount is already 10 or more, no new columns are discovered.
+            // when _objectCount is already 10 or more, no new columns are discovered. Columns found
+            // on an earlier pass keep their index and type.
             while (arrayEnumerator.MoveNext() && (this._objectCount < 10))
             {
                 var item = arrayEnumerator.Current;
@@ -272,6 +277,11 @@ namespace Obrevik.DataServer.Core.Parsers
                 while (objectEnumarator.MoveNext())
                 {
                     var property = objectEnumarator.Current;
+
+                    if (!detectedColumns.ContainsKey(property.Name) && this.indexByName.ContainsKey(property.Name))
+                    {
+                        continue;
+                    }
 
                     if (!detectedColumns.ContainsKey(property.Name))
                     {
@@ -336,10 +346,10 @@ namespace Obrevik.DataServer.Core.Parsers
             }
 
             // Mapped columns that never appear in the data still get an index, after all the
-            // detected columns.
+            // detected columns, once.
             foreach (var mapObject in _mapping)
             {
-                if (!detectedColumns.ContainsKey(mapObject.Key))
+                if (!this.ColumnInfoByIndex.Values.Any(column => column.Name == mapObject.Key))
                 {
                     // No indexByName entry is added here, so these columns remain null in every
                     // block.
