@@ -12,8 +12,9 @@ namespace Obrevik.DataServer.Core.Comparators
         {
             // Each value has one rank, so the order is the same in both directions and an item
             // equals itself.
-            int byRank = Rank(x).CompareTo(Rank(y));
-            return byRank == 0 && Rank(x) >= 12 ? string.CompareOrdinal(x?.ToString(), y?.ToString()) : byRank;
+            int rank = Rank(x);
+            int byRank = rank.CompareTo(Rank(y));
+            return byRank == 0 && rank >= 12 ? string.CompareOrdinal(x?.ToString(), y?.ToString()) : byRank;
         }
 
         private static int Rank(T value)
