@@ -70,10 +70,10 @@ namespace Obrevik.DataServer.Core
         public string Save(JsonElement report)
         {
             var newReport = new Dictionary<string, object>();
-            var enumeratorTemp = report.EnumerateObject();
-            while (enumeratorTemp.MoveNext())
+            var enumerator = report.EnumerateObject();
+            while (enumerator.MoveNext())
             {
-                var current = enumeratorTemp.Current;
+                var current = enumerator.Current;
                 // creationDate is left out before hashing, so the same report saved at different
                 // times gets the same hash and file.
                 if (current.Name != "creationDate")

@@ -55,8 +55,8 @@ namespace Obrevik.DataServer.Core.DataStorages
                     return data;
                 }
 
-                var certLock = _locks.GetOrAdd(cacheKey, k => new SemaphoreSlim(1, 1));
-                await certLock.WaitAsync();
+                var keyLock = _locks.GetOrAdd(cacheKey, k => new SemaphoreSlim(1, 1));
+                await keyLock.WaitAsync();
                 try
                 {
                     // Checked again under the lock, because another caller may have finished
@@ -109,7 +109,7 @@ namespace Obrevik.DataServer.Core.DataStorages
                 }
                 finally
                 {
-                    certLock.Release();
+                    keyLock.Release();
                 }
             }
             return data;
@@ -136,8 +136,8 @@ namespace Obrevik.DataServer.Core.DataStorages
             // The token fires 0.01 minutes (0.6 s) after the absolute expiry, so eviction happens
             // even when the cache is not touched, since MemoryCache only checks absolute expiry on
             // access or scan.
-            var cancelationToken = new CancellationTokenSource(TimeSpan.FromMinutes((double)expireInMinutes + 0.01));
-            var cancellationChangeToken = new CancellationChangeToken(cancelationToken.Token);
+            var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromMinutes((double)expireInMinutes + 0.01));
+            var cancellationChangeToken = new CancellationChangeToken(cancellationTokenSource.Token);
             var memoryOption = new MemoryCacheEntryOptions();
             memoryOption.SetAbsoluteExpiration(absoluteExpirationTime);
             memoryOption.AddExpirationToken(cancellationChangeToken);

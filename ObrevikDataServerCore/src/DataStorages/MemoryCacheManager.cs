@@ -35,7 +35,7 @@ namespace Obrevik.DataServer.Core.DataStorages
         {
             // Because SizeLimit is set, every entry added to these caches must declare a Size, or
             // MemoryCache throws.
-            return _responseCaches.GetOrAdd(index, value => new MemoryCache(new MemoryCacheOptions()
+            return _responseCaches.GetOrAdd(index, key => new MemoryCache(new MemoryCacheOptions()
             {
                 // Sets cache size limit for all memory caches
                 SizeLimit = _dataStorageOptions.CacheSizeLimit

@@ -13,25 +13,25 @@ namespace Obrevik.DataServer.Core.DataStorages
     internal class TemporaryResponseCache : ITemporaryResponseCache
     {
         private readonly IMemoryCache _responseCaches;
-        private readonly ConcurrentDictionary<string, int> _objectUsingNow;
+        private readonly ConcurrentDictionary<string, int> _userCounts;
         private readonly ConcurrentDictionary<string, SemaphoreSlim> _locks = new ConcurrentDictionary<string, SemaphoreSlim>();
 
         public TemporaryResponseCache()
         {
             _responseCaches = new MemoryCache(new MemoryCacheOptions());
-            _objectUsingNow = new ConcurrentDictionary<string, int>();
+            _userCounts = new ConcurrentDictionary<string, int>();
         }
 
         public void Remove(string key)
         {
-            var certLock = _locks.GetOrAdd(key, k => new SemaphoreSlim(1, 1));
-            certLock.Wait();
+            var keyLock = _locks.GetOrAdd(key, k => new SemaphoreSlim(1, 1));
+            keyLock.Wait();
             try
             {
                 // The count is taken out and put back as count minus one, under the per-key lock,
                 // so two Remove calls cannot both see the same count. Users that AddNewUsing or
                 // AddOrUpdate registered meanwhile are added to it, not lost.
-                if (_objectUsingNow.TryRemove(key, out int countRef))
+                if (_userCounts.TryRemove(key, out int countRef))
                 {
                     // A count of one or less means this was the last user, so the response itself
                     // is dropped.
@@ -42,13 +42,13 @@ namespace Obrevik.DataServer.Core.DataStorages
                     else
                     {
                         countRef--;
-                        _objectUsingNow.AddOrUpdate(key, countRef, (i, added) => added + countRef);
+                        _userCounts.AddOrUpdate(key, countRef, (i, added) => added + countRef);
                     }
                 }
             }
             finally
             {
-                certLock.Release();
+                keyLock.Release();
             }
         }
 
@@ -72,7 +72,7 @@ namespace Obrevik.DataServer.Core.DataStorages
         public void AddOrUpdate<T>(string key, T value)
         {
             _responseCaches.Set(key, value);
-            _objectUsingNow.AddOrUpdate(key, 1, (i, old) => old += 1);
+            _userCounts.AddOrUpdate(key, 1, (i, old) => old += 1);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Obrevik.DataServer.Core.DataStorages
         /// </summary>
         public void AddNewUsing(string key)
         {
-            _objectUsingNow.AddOrUpdate(key, 1, (i, old) => old += 1);
+            _userCounts.AddOrUpdate(key, 1, (i, old) => old += 1);
         }
     }
 }

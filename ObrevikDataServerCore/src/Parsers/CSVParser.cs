@@ -49,12 +49,12 @@ namespace Obrevik.DataServer.Core.Parsers
         public virtual IEnumerable<object[,]> Parse ()
         {
             ColumnInfoByIndex = new Dictionary<int, ColumnInfo>();
-            CsvIndexOptions IndexOptions = this.IndexOptions as CsvIndexOptions;
+            CsvIndexOptions csvIndexOptions = this.IndexOptions as CsvIndexOptions;
             // Path.GetFullPath throws on a null path, so a missing path option fails here.
-            _fullFilePath = Path.GetFullPath(IndexOptions?.Path);
-            char? delimiter = IndexOptions?.Delimiter;
-            char? decimalSeparator = IndexOptions?.DecimalSeparator;
-            char? thousandsSeparator = IndexOptions?.ThousandsSeparator;
+            _fullFilePath = Path.GetFullPath(csvIndexOptions?.Path);
+            char? delimiter = csvIndexOptions?.Delimiter;
+            char? decimalSeparator = csvIndexOptions?.DecimalSeparator;
+            char? thousandsSeparator = csvIndexOptions?.ThousandsSeparator;
             _serializerOptions = new CSVSerializerOptions();
             // Starts from invariant-like en-US separators; the options below override decimal and
             // group separators for numbers parsed from the file.
@@ -76,10 +76,10 @@ namespace Obrevik.DataServer.Core.Parsers
                 _numberFormatInfo.NumberGroupSeparator = thousandsSeparator.Value.ToString();
             }
 
-            // The unconditional access here throws if IndexOptions is not a CsvIndexOptions.
-            if (IndexOptions.Mapping != null)
+            // The unconditional access here throws if csvIndexOptions is not a CsvIndexOptions.
+            if (csvIndexOptions.Mapping != null)
             {
-                _mapping = IndexOptions.Mapping;
+                _mapping = csvIndexOptions.Mapping;
             }
 
             using StreamReader fileReader = File.OpenText(_fullFilePath);
@@ -87,7 +87,7 @@ namespace Obrevik.DataServer.Core.Parsers
             index = 0;
             // Skips the first row because it holds the column names.
             string header = fileReader.ReadLine();    // Пропускаем первую строку так как это столбцы
-            List<string> firstLines = new List<string>(CHUNK_SIZE);
+            List<string> blockLines = new List<string>(CHUNK_SIZE);
             // Up to ten sample rows decide column types; they stay in the list and are parsed as
             // data in the first block.
             for (int i = 0; i < 10; i++)  
@@ -97,17 +97,17 @@ namespace Obrevik.DataServer.Core.Parsers
                 line = fileReader.ReadLine();    
                 if(line != null)
                 {
-                    firstLines.Add(line);
+                    blockLines.Add(line);
                     index++;
                 }
             }
-            ParseHeader(header, firstLines);
+            ParseHeader(header, blockLines);
             while ((line = fileReader.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length > 0)
                 {
-                    firstLines.Add(line);
+                    blockLines.Add(line);
                     index++;
                     // index counts sample rows too, so the first block closes when the total row
                     // count reaches CHUNK_SIZE.
@@ -115,8 +115,8 @@ namespace Obrevik.DataServer.Core.Parsers
                     {
                         // Columns come from the header, so extra fields in a row have no slot.
                         _dataBlock = new object[CHUNK_SIZE, ColumnInfoByIndex.Keys.Count];
-                        ParseBlock(firstLines);
-                        firstLines = new List<string>();
+                        ParseBlock(blockLines);
+                        blockLines = new List<string>();
                         yield return _dataBlock;
                     }
                 }
@@ -124,8 +124,8 @@ namespace Obrevik.DataServer.Core.Parsers
             // The last block holds the remainder; when the row count is an exact multiple of
             // CHUNK_SIZE it has zero rows but is still yielded.
             _dataBlock = new object[index % CHUNK_SIZE, ColumnInfoByIndex.Keys.Count];
-            ParseBlock(firstLines);
-            firstLines = new List<string>();
+            ParseBlock(blockLines);
+            blockLines = new List<string>();
             yield return _dataBlock;
         }
 
@@ -282,9 +282,9 @@ namespace Obrevik.DataServer.Core.Parsers
             bool isFieldEnclosed = false;
             char c;
             string currField = "";
-            int lineLenght = line.Length;
+            int lineLength = line.Length;
             int fieldIndex = 0;
-            for (int j = 0; j < lineLenght; j++)
+            for (int j = 0; j < lineLength; j++)
             {
                 c = line[j];
                 if (c == _serializerOptions.FieldEnclosureToken)

@@ -70,9 +70,9 @@ namespace Obrevik.DataServer.Core.Parsers
             this.indexByName = new Dictionary<string, int>();
             using (var jsonData = new FileStream(this._fullFilePath, FileMode.Open, FileAccess.Read))
             {
-                bool whileCondition = true;
+                bool hasMorePasses = true;
                 bool isFirstParsing = true;
-                while (whileCondition)
+                while (hasMorePasses)
                 {
                     int numberOfBytes = 0;
                     // The buffer is sized to the file length rather than the remaining bytes, so
@@ -121,7 +121,7 @@ namespace Obrevik.DataServer.Core.Parsers
                     // reached, so this is the final pass.
                     if (bytesFromFile < STREAM_BUFFER_SIZE - this._offset)
                     {
-                        whileCondition = false;
+                        hasMorePasses = false;
                     }
 
                     // The tail is scanned backwards to the last '}'. Bytes after it are saved in
@@ -131,7 +131,7 @@ namespace Obrevik.DataServer.Core.Parsers
                     // so its object is carried over too.
                     for (int i = bytesFromFile + this._offset - 1; i > 0; i--)
                     {
-                        if (buffer[i] != 0x7D || (whileCondition && i + 1 == buffer.Length))
+                        if (buffer[i] != 0x7D || (hasMorePasses && i + 1 == buffer.Length))
                         {
                             this._buffer[this._inBuffer] = buffer[i];
                             buffer[i] = 0x00;
@@ -175,11 +175,11 @@ namespace Obrevik.DataServer.Core.Parsers
                     ParseAndDetectType(enumerator);
                     foreach (var item in data.EnumerateArray())
                     {
-                        var objectEnumarator = item.EnumerateObject();
+                        var objectEnumerator = item.EnumerateObject();
                         _readingChunk[_objectCount] = new Dictionary<string, object>();
-                        while (objectEnumarator.MoveNext())
+                        while (objectEnumerator.MoveNext())
                         {
-                            var property = objectEnumarator.Current;
+                            var property = objectEnumerator.Current;
                             // A property name that did not appear during detection is missing from
                             // indexByName and causes a KeyNotFoundException here.
                             if (ColumnInfoByIndex[indexByName[property.Name]].Type == typeof(double))
@@ -255,7 +255,7 @@ namespace Obrevik.DataServer.Core.Parsers
             public int NumberCount { get; set; }
             public int DateCount { get; set; }
             public string Name { get; set; }
-            public int ColumnCount { get; set; }
+            public int ColumnIndex { get; set; }
         }
 
         /// <summary>
@@ -273,10 +273,10 @@ namespace Obrevik.DataServer.Core.Parsers
             {
                 var item = arrayEnumerator.Current;
 
-                var objectEnumarator = item.EnumerateObject();
-                while (objectEnumarator.MoveNext())
+                var objectEnumerator = item.EnumerateObject();
+                while (objectEnumerator.MoveNext())
                 {
-                    var property = objectEnumarator.Current;
+                    var property = objectEnumerator.Current;
 
                     if (!detectedColumns.ContainsKey(property.Name) && this.indexByName.ContainsKey(property.Name))
                     {
@@ -288,7 +288,7 @@ namespace Obrevik.DataServer.Core.Parsers
                         DetectObjectHelper detectObjectHelper = new DetectObjectHelper
                         {
                             Name = property.Name,
-                            ColumnCount = this.totalColumnCount
+                            ColumnIndex = this.totalColumnCount
                         };
 
                         detectedColumns.Add(property.Name, detectObjectHelper);
@@ -323,7 +323,7 @@ namespace Obrevik.DataServer.Core.Parsers
                 // A type given in the mapping overrides the detected one.
                 if (this._mapping.ContainsKey(detectedColumn.Name))
                 {
-                    this.ColumnInfoByIndex.Add(detectedColumn.ColumnCount, new ColumnInfo(detectedColumn.Name, DataTypeHelper.SelectType(this._mapping[detectedColumn.Name].Type)));
+                    this.ColumnInfoByIndex.Add(detectedColumn.ColumnIndex, new ColumnInfo(detectedColumn.Name, DataTypeHelper.SelectType(this._mapping[detectedColumn.Name].Type)));
                 }
                 else
                 {
@@ -332,15 +332,15 @@ namespace Obrevik.DataServer.Core.Parsers
                     // checks.
                     if (detectedColumn.DateCount > detectedColumn.StringCount && detectedColumn.NumberCount == 0)
                     {
-                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnCount, new ColumnInfo(detectedColumn.Name, typeof(DateTime)));
+                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnIndex, new ColumnInfo(detectedColumn.Name, typeof(DateTime)));
                     }
                     else if (detectedColumn.NumberCount > detectedColumn.StringCount)
                     {
-                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnCount, new ColumnInfo(detectedColumn.Name, typeof(double)));
+                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnIndex, new ColumnInfo(detectedColumn.Name, typeof(double)));
                     }
                     else
                     {
-                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnCount, new ColumnInfo(detectedColumn.Name, typeof(string)));
+                        this.ColumnInfoByIndex.Add(detectedColumn.ColumnIndex, new ColumnInfo(detectedColumn.Name, typeof(string)));
                     }
                 }
             }
