@@ -130,7 +130,7 @@ namespace Obrevik.DataServer.Core
                                 }
                                 tempFilter.Include.Add(new()
                                 {
-                                    Member = new((double?)System.Convert.ToDouble(it))
+                                    Member = new(System.Convert.ToDouble(it))
                                 });
                             }
                         }
@@ -150,7 +150,7 @@ namespace Obrevik.DataServer.Core
                                 // string is read as a date.
                                 tempFilter.Include.Add(new()
                                 {
-                                    Member = new((System.DateTime?)System.Convert.ToDateTime(it))
+                                    Member = new(System.Convert.ToDateTime(it))
                                 });
                             }
                         }
@@ -184,7 +184,7 @@ namespace Obrevik.DataServer.Core
                                 }
                                 tempFilter.Exclude.Add(new()
                                 {
-                                    Member = new((double?)System.Convert.ToDouble(it))
+                                    Member = new(System.Convert.ToDouble(it))
                                 });
                             }
                         }
@@ -202,7 +202,7 @@ namespace Obrevik.DataServer.Core
                                 }
                                 tempFilter.Exclude.Add(new()
                                 {
-                                    Member = new((System.DateTime?)System.Convert.ToDateTime(it))
+                                    Member = new(System.Convert.ToDateTime(it))
                                 });
                             }
                         }

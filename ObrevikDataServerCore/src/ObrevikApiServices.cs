@@ -282,8 +282,7 @@ namespace Obrevik.DataServer.Core
 
             // Loaded before the cache lookup because the factory below is synchronous and cannot
             // await.
-            IDataStructure source = await LoadData(index);
-            IDataStructure rawData = source;
+            IDataStructure rawData = await LoadData(index);
 
             SelectResponse[] results = _cacheManager.GetOrAddResponseCache(index).GetOrCreate(hash, cacheEntry =>
             {

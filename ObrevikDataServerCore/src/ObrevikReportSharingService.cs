@@ -78,7 +78,7 @@ namespace Obrevik.DataServer.Core
                 // times gets the same hash and file.
                 if (current.Name != "creationDate")
                 {
-                    newReport.Add(current.Name, (object)current.Value);
+                    newReport.Add(current.Name, current.Value);
                 }
             }
 
@@ -165,9 +165,8 @@ namespace Obrevik.DataServer.Core
         private long GetDirectorySize(string folderPath)
         {
             DirectoryInfo directory = new DirectoryInfo(folderPath);
-            long size = directory.EnumerateFiles("*", SearchOption.AllDirectories)
-                                                 .Sum(file => file.Length);
-            return size;
+            return directory.EnumerateFiles("*", SearchOption.AllDirectories)
+                            .Sum(file => file.Length);
         }
 
         private class FileInfoDateCreatedComparer : IComparer<FileInfo>

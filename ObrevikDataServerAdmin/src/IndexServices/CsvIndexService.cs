@@ -55,7 +55,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
             ((CsvIndexOptions)indexOptions).Delimiter = options.Delimiter;
             ((CsvIndexOptions)indexOptions).DecimalSeparator = options.DecimalSeparator;
             ((CsvIndexOptions)indexOptions).ThousandsSeparator = options.ThousandsSeparator;
-            ((CsvIndexOptions)indexOptions).RefreshTime = options.RefreshTime;
+            indexOptions.RefreshTime = options.RefreshTime;
             _datasourceOptions.CurrentValue.Indexes.Add(options.IndexName, indexOptions);
 
             return new SuccessModel {StatusCode = 200};
@@ -65,9 +65,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
         {
             // Checked only at the moment of the request; the file can still vanish before the
             // background load reads it.
-            var idPathExists = File.Exists(path);
-
-            if (!idPathExists)
+            if (!File.Exists(path))
             {
                 return new ErrorModel
                 {
@@ -89,9 +87,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
         /// </summary>
         private ErrorModel ValidateUpdatedIndex(string indexName, string oldIndexName, string path)
         {
-            var idPathExists = File.Exists(path);
-
-            if(!idPathExists)
+            if(!File.Exists(path))
             {
                 return new ErrorModel
                 {

@@ -48,7 +48,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
             // any error message carry over across a rename.
             _datasourceOptions.CurrentValue.Indexes.Remove(oldIndexName, out var indexOptions);
             ((JsonIndexOptions)indexOptions).Path = options.Path;
-            ((JsonIndexOptions)indexOptions).RefreshTime = options.RefreshTime;
+            indexOptions.RefreshTime = options.RefreshTime;
             _datasourceOptions.CurrentValue.Indexes.Add(options.IndexName, indexOptions);
 
             return new SuccessModel {StatusCode = 200};
@@ -58,9 +58,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
         {
             // Only file existence is checked; format problems show up later as a background load
             // error.
-            var idPathExists = File.Exists(path);
-
-            if (!idPathExists)
+            if (!File.Exists(path))
             {
                 return new ErrorModel
                 {
@@ -78,9 +76,7 @@ namespace Obrevik.DataServer.Admin.IndexServices
 
         private ErrorModel ValidateUpdatedIndex(string indexName, string oldIndexName, string path)
         {
-            var idPathExists = File.Exists(path);
-
-            if(!idPathExists)
+            if(!File.Exists(path))
             {
                 return new ErrorModel
                 {

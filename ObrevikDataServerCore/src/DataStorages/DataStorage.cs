@@ -33,7 +33,7 @@ namespace Obrevik.DataServer.Core.DataStorages
 
         public DataStorage(IServiceProvider services, IDataStorageMediator dataStorageMediator, IDataStorageCache dataStorageCache, IObrevikLogger<DataStorage> logger = null)
         {
-            _memoryCache = new MemoryCache(new MemoryCacheOptions()); ;
+            _memoryCache = new MemoryCache(new MemoryCacheOptions());
             _dataStorageMediator = dataStorageMediator;
             _dataStorageCache = dataStorageCache;
             _services = services;
@@ -136,7 +136,7 @@ namespace Obrevik.DataServer.Core.DataStorages
             // The token fires 0.01 minutes (0.6 s) after the absolute expiry, so eviction happens
             // even when the cache is not touched, since MemoryCache only checks absolute expiry on
             // access or scan.
-            var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromMinutes((double)expireInMinutes + 0.01));
+            var cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromMinutes(expireInMinutes + 0.01));
             var cancellationChangeToken = new CancellationChangeToken(cancellationTokenSource.Token);
             var memoryOption = new MemoryCacheEntryOptions();
             memoryOption.SetAbsoluteExpiration(absoluteExpirationTime);

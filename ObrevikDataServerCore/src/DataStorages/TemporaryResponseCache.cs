@@ -72,7 +72,7 @@ namespace Obrevik.DataServer.Core.DataStorages
         public void AddOrUpdate<T>(string key, T value)
         {
             _responseCaches.Set(key, value);
-            _userCounts.AddOrUpdate(key, 1, (i, old) => old += 1);
+            _userCounts.AddOrUpdate(key, 1, (i, old) => old + 1);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace Obrevik.DataServer.Core.DataStorages
         /// </summary>
         public void AddNewUsing(string key)
         {
-            _userCounts.AddOrUpdate(key, 1, (i, old) => old += 1);
+            _userCounts.AddOrUpdate(key, 1, (i, old) => old + 1);
         }
     }
 }

@@ -14,8 +14,7 @@ namespace Obrevik.DataServer.Core.Extensions
             // Local times are converted to UTC first; Utc and Unspecified values are used as they
             // are.
             TimeSpan span = date.Kind == DateTimeKind.Local ? date.ToUniversalTime() - realUnixStart : date - realUnixStart;
-            var stamp = Math.Floor(span.TotalMilliseconds);
-            return stamp;
+            return Math.Floor(span.TotalMilliseconds);
         }
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Obrevik.DataServer.Core.JsonConverters
                 case JsonTokenType.String:
                     return new ValueObject(reader.GetString());
                 case JsonTokenType.Number:
-                    return new ValueObject((double?)reader.GetDouble());
+                    return new ValueObject(reader.GetDouble());
                 case JsonTokenType.StartArray:
                     reader.Read();
                     if (reader.TokenType == JsonTokenType.String)

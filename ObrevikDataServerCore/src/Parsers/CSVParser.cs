@@ -242,7 +242,6 @@ namespace Obrevik.DataServer.Core.Parsers
             bool isFieldEnclosed = false;
             string currField = "";
             int lineLength = line.Length;
-            int fieldIndex = 0;
             for (int j = 0; j < lineLength; j++)
             {
                 c = line[j];
@@ -255,7 +254,6 @@ namespace Obrevik.DataServer.Core.Parsers
                 else if (c == _serializerOptions.Delimiter && !isFieldEnclosed)
                 {
                     fields.Add(currField);
-                    fieldIndex++;
                     currField = "";
                 }
                 else

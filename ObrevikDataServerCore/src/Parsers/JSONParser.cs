@@ -374,14 +374,12 @@ namespace Obrevik.DataServer.Core.Parsers
         /// </summary>
         private void ParseObject(int rowIndex, Dictionary<string, object> obj)
         {
-            int i = 0;
             foreach (var element in obj)
             {
                 if(indexByName.ContainsKey(element.Key))
                 {
                     _dataBlock[rowIndex, indexByName[element.Key]] = element.Value;
                 }
-                i++;
             }
         }
     }
