@@ -72,11 +72,11 @@ namespace Obrevik.DataServer.Core
             // A null list leaves filter untouched, so a null client filter stays null.
             if (serverFilters is not null)
             {
-                foreach (var sFilter in serverFilters)
+                foreach (var serverFilter in serverFilters)
                 {
 
                     // Null entries are skipped and never cause an empty "and" group to be created.
-                    if (sFilter is null)
+                    if (serverFilter is null)
                     {
                         continue;
                     }
@@ -91,56 +91,56 @@ namespace Obrevik.DataServer.Core
                     }
 
                     // Convert server filter to client filter
-                    Filter tempFilter = new()
+                    Filter clientFilter = new()
                     {
-                        Field = sFilter.Field
+                        Field = serverFilter.Field
                     };
                     // A null Include leaves Include unset, while an empty list gives an empty
                     // Include list. These two cases are not the same.
-                    if (sFilter.Include is not null)
+                    if (serverFilter.Include is not null)
                     {
-                        tempFilter.Include = new();
+                        clientFilter.Include = new();
                         // For a field type other than string, double or date, Include stays an
                         // empty list and the values are dropped.
-                        if (tempFilter.Field.Type == ColumnType.StringType)
+                        if (clientFilter.Field.Type == ColumnType.StringType)
                         {
-                            foreach (object it in sFilter.Include)
+                            foreach (object it in serverFilter.Include)
                             {
                                 // A value that is not a string becomes a member with its text;
                                 // a null value stays a null member.
-                                tempFilter.Include.Add(new()
+                                clientFilter.Include.Add(new()
                                 {
                                     Member = new(it?.ToString())
                                 });
                             }
                         }
-                        else if (tempFilter.Field.Type == ColumnType.DoubleType)
+                        else if (clientFilter.Field.Type == ColumnType.DoubleType)
                         {
-                            foreach (object it in sFilter.Include)
+                            foreach (object it in serverFilter.Include)
                             {
                                 // A null value becomes a member built with the parameterless
                                 // constructor rather than being skipped.
                                 if (it is null)
                                 {
-                                    tempFilter.Include.Add(new()
+                                    clientFilter.Include.Add(new()
                                     {
                                         Member = new()
                                     });
                                     continue;
                                 }
-                                tempFilter.Include.Add(new()
+                                clientFilter.Include.Add(new()
                                 {
                                     Member = new(System.Convert.ToDouble(it))
                                 });
                             }
                         }
-                        else if (tempFilter.Field.Type == ColumnType.DateType)
+                        else if (clientFilter.Field.Type == ColumnType.DateType)
                         {
-                            foreach (object it in sFilter.Include)
+                            foreach (object it in serverFilter.Include)
                             {
                                 if (it is null)
                                 {
-                                    tempFilter.Include.Add(new()
+                                    clientFilter.Include.Add(new()
                                     {
                                         Member = new()
                                     });
@@ -148,7 +148,7 @@ namespace Obrevik.DataServer.Core
                                 }
                                 // Like the double branch, this converts, so a date given as a
                                 // string is read as a date.
-                                tempFilter.Include.Add(new()
+                                clientFilter.Include.Add(new()
                                 {
                                     Member = new(System.Convert.ToDateTime(it))
                                 });
@@ -157,50 +157,50 @@ namespace Obrevik.DataServer.Core
                     }
                     // Exclude values follow the same per-type conversion and null handling as
                     // Include.
-                    if (sFilter.Exclude is not null)
+                    if (serverFilter.Exclude is not null)
                     {
-                        tempFilter.Exclude = new();
-                        if (tempFilter.Field.Type == ColumnType.StringType)
+                        clientFilter.Exclude = new();
+                        if (clientFilter.Field.Type == ColumnType.StringType)
                         {
-                            foreach (object it in sFilter.Exclude)
+                            foreach (object it in serverFilter.Exclude)
                             {
-                                tempFilter.Exclude.Add(new()
+                                clientFilter.Exclude.Add(new()
                                 {
                                     Member = new(it?.ToString())
                                 });
                             }
                         }
-                        else if (tempFilter.Field.Type == ColumnType.DoubleType)
+                        else if (clientFilter.Field.Type == ColumnType.DoubleType)
                         {
-                            foreach (object it in sFilter.Exclude)
+                            foreach (object it in serverFilter.Exclude)
                             {
                                 if (it is null)
                                 {
-                                    tempFilter.Exclude.Add(new()
+                                    clientFilter.Exclude.Add(new()
                                     {
                                         Member = new()
                                     });
                                     continue;
                                 }
-                                tempFilter.Exclude.Add(new()
+                                clientFilter.Exclude.Add(new()
                                 {
                                     Member = new(System.Convert.ToDouble(it))
                                 });
                             }
                         }
-                        else if (tempFilter.Field.Type == ColumnType.DateType)
+                        else if (clientFilter.Field.Type == ColumnType.DateType)
                         {
-                            foreach (object it in sFilter.Exclude)
+                            foreach (object it in serverFilter.Exclude)
                             {
                                 if (it is null)
                                 {
-                                    tempFilter.Exclude.Add(new()
+                                    clientFilter.Exclude.Add(new()
                                     {
                                         Member = new()
                                     });
                                     continue;
                                 }
-                                tempFilter.Exclude.Add(new()
+                                clientFilter.Exclude.Add(new()
                                 {
                                     Member = new(System.Convert.ToDateTime(it))
                                 });
@@ -208,7 +208,7 @@ namespace Obrevik.DataServer.Core
                         }
                     }
                     // Add server filter to client filter
-                    filter.Value.Add(tempFilter);
+                    filter.Value.Add(clientFilter);
                 }
             }
         }

@@ -42,7 +42,7 @@ namespace Obrevik.DataServer.Core.DataLoaders
                 }
             }
             currentParser.IndexOptions = _dataSourceOptions.Indexes[index];
-            var dataStructure = new Dictionary<string, ColumnType>();
+            var dataTypes = new Dictionary<string, ColumnType>();
 
             // Only the first block is needed, since column info is available once parsing has
             // started; the break stops reading the rest of the source.
@@ -52,11 +52,11 @@ namespace Obrevik.DataServer.Core.DataLoaders
                 {
                     ColumnType type;
                     DetectType(columnInfo.Value.Type, out type);
-                    dataStructure.Add(columnInfo.Value.Name, type);
+                    dataTypes.Add(columnInfo.Value.Name, type);
                 }
                 break;
             }
-            return dataStructure;
+            return dataTypes;
         }
 
         public virtual IDataStructure Load(string index)

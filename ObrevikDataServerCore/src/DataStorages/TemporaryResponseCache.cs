@@ -31,18 +31,18 @@ namespace Obrevik.DataServer.Core.DataStorages
                 // The count is taken out and put back as count minus one, under the per-key lock,
                 // so two Remove calls cannot both see the same count. Users that AddNewUsing or
                 // AddOrUpdate registered meanwhile are added to it, not lost.
-                if (_userCounts.TryRemove(key, out int countRef))
+                if (_userCounts.TryRemove(key, out int count))
                 {
                     // A count of one or less means this was the last user, so the response itself
                     // is dropped.
-                    if (countRef <= 1)
+                    if (count <= 1)
                     {
                         _responseCaches.Remove(key);
                     }
                     else
                     {
-                        countRef--;
-                        _userCounts.AddOrUpdate(key, countRef, (i, added) => added + countRef);
+                        count--;
+                        _userCounts.AddOrUpdate(key, count, (i, added) => added + count);
                     }
                 }
             }

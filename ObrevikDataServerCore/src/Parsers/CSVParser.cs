@@ -235,7 +235,7 @@ namespace Obrevik.DataServer.Core.Parsers
         /// <summary>
         /// Return line as array with strings for header parsing
         /// </summary>
-        private string[] ParseLineAsString(string line, int totalLineInHeader)
+        private string[] ParseLineAsString(string line, int headerColumnCount)
         {
             List<String> fields = new List<string>();
             char c;
@@ -264,7 +264,7 @@ namespace Obrevik.DataServer.Core.Parsers
 
             fields.Add(currField);
             // Extra fields beyond the header width are kept; only missing ones are padded.
-            while (fields.Count < totalLineInHeader)
+            while (fields.Count < headerColumnCount)
             {
                 fields.Add("");
             }
